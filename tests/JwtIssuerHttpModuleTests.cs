@@ -15,8 +15,8 @@ namespace WelneDex.Client.Security.Jwt.Tests
 
         public JwtIssuerHttpModuleTests(SiteHost site) => this.site = site;
 
-        static string Cookie(HttpResponseMessage response, string name = "jwt") =>
-            response.Headers.TryGetValues("Set-Cookie", out var values) ? values.FirstOrDefault(v => v.StartsWith(name + "=")) : null;
+        static string Cookie(HttpResponseMessage response) =>
+            response.Headers.TryGetValues("Set-Cookie", out var values) ? values.FirstOrDefault(v => v.StartsWith("jwt=")) : null;
 
         static string Token(HttpResponseMessage response) => Cookie(response).Split(';')[0].Substring("jwt=".Length);
 

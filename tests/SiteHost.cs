@@ -23,7 +23,7 @@ namespace WelneDex.Client.Security.Jwt.Tests
         readonly List<Process> processes = new List<Process>();
         readonly string trustedCert;
         public readonly X509Certificate2 Cert;
-        public readonly HttpClient Client;
+        readonly HttpClient client;
 
         public SiteHost()
         {
@@ -69,15 +69,15 @@ namespace WelneDex.Client.Security.Jwt.Tests
             Start("fastcgi-mono-server4", "/applications=" + string.Join(",", cases.Keys.Select(k => $"/{k}:{root}/{k}")) + " /socket=tcp:127.0.0.1:19000");
             Start("nginx", $"-p {root}/ -c nginx.conf -g \"daemon off;\"");
 
-            Client = new HttpClient(new HttpClientHandler { UseCookies = false, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }) { Timeout = TimeSpan.FromSeconds(60) };
+            client = new HttpClient(new HttpClientHandler { UseCookies = false, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }) { Timeout = TimeSpan.FromSeconds(60) };
             for (var tries = 0; ; tries++)
             {
-                try { Client.GetAsync(Http + "/ok/app/other.txt").Result.EnsureSuccessStatusCode(); break; }
+                try { client.GetAsync(Http + "/ok/app/other.txt").Result.EnsureSuccessStatusCode(); break; }
                 catch (Exception) when (tries < 60) { Thread.Sleep(1000); }
             }
         }
 
-        public HttpResponseMessage Get(string url) => Client.GetAsync(url).Result;
+        public HttpResponseMessage Get(string url) => client.GetAsync(url).Result;
 
         string Run(string file, string args)
         {
@@ -93,7 +93,7 @@ namespace WelneDex.Client.Security.Jwt.Tests
 
         public void Dispose()
         {
-            Client.Dispose();
+            client.Dispose();
             foreach (var p in processes)
             {
                 Process.Start("kill", p.Id.ToString()).WaitForExit();
