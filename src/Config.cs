@@ -146,7 +146,7 @@ namespace WelneDex.Client.Security.Jwt
             }
             else
             {
-                validate(SettingName.Secret, v => v.Length > 8); // more than 8 chars
+                validate(SettingName.Secret, v => v.Length >= 16); // at least 16 chars: HS256 needs a key of 128 bits or more
             }
         }
     }

@@ -41,7 +41,7 @@ namespace WelneDex.Client.Security.Jwt.Tests
                 ["nocert"] = new Dictionary<string, string> { ["UseCert"] = "True", ["CertThumbprint"] = new string('0', 40) },
                 ["nocookie"] = new Dictionary<string, string> { ["CookieName"] = null },
                 ["badminutes"] = new Dictionary<string, string> { ["ValidForMinutes"] = "abc" },
-                ["shortsecret"] = new Dictionary<string, string> { ["Secret"] = "12345678" },
+                ["shortsecret"] = new Dictionary<string, string> { ["Secret"] = "123456789012345" },
                 ["badthumb"] = new Dictionary<string, string> { ["UseCert"] = "True", ["CertThumbprint"] = "AB CD" },
             };
             foreach (var c in cases)
