@@ -37,7 +37,7 @@ namespace WelneDex.Client.Security.Jwt
             JwtIssuer = JwtIssuer ?? new JwtIssuer();
             // ?? keeps the credentials from the first Init when several application instances call
             // it.
-            _signingCredentials = _signingCredentials ?? LoadSighingCredentials();
+            _signingCredentials = _signingCredentials ?? LoadSigningCredentials();
         }
 
         public static IJwtIssuer JwtIssuer { get; private set; }
@@ -67,7 +67,7 @@ namespace WelneDex.Client.Security.Jwt
 			}
         }
 
-        private static SigningCredentials LoadSighingCredentials()
+        private static SigningCredentials LoadSigningCredentials()
         {
 			var appSettings = ConfigurationManager.AppSettings;
 			// Only the exact text "True" selects the certificate; validation allows only "True" or
