@@ -30,7 +30,7 @@ namespace WelneDex.Client.Security.Jwt
             ctx.Response.Headers.Remove("Server");
 
             // JWT cookie manipulation - called only for shell
-            if (ShellCreateJwtCookie(ctx))
+            if (ShouldCreateJwtCookie(ctx))
             {
                 ctx.Response.Headers.Remove("ETag"); // ETag changes because of unique jwt (jwt.jti), so we remove it for shell
                 ctx.Response.Headers.Remove("Last-Modified"); // let's remove also Last-Modified for shell
@@ -44,7 +44,7 @@ namespace WelneDex.Client.Security.Jwt
         /// Status 400 or above never gets a cookie. Paths "/app/" and "/app/INDEX.HTML" qualify,
         /// "/app" does not.
         /// </summary>
-        private static Boolean ShellCreateJwtCookie(HttpContext ctx)
+        private static Boolean ShouldCreateJwtCookie(HttpContext ctx)
         {
             var request = ctx.Request;
 
